@@ -1,0 +1,5 @@
+namespace TelriDex.SchedulingAgent {
+	struct Daily	{
+		public short DaysInterval;
+	}
+}
