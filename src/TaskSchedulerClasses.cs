@@ -1,3 +1,5 @@
+using System.Runtime.InteropServices;
+
 namespace TelriDex.SchedulingAgent
 {
 	/// <summary>
@@ -11,5 +13,13 @@ namespace TelriDex.SchedulingAgent
 		private Constants()
 		{
 		}
+	}
+
+	/// <summary>
+	/// The Task Scheduler COM class
+	/// </summary>
+	[ComImport, Guid("148BD52A-A2AB-11CE-B11F-00AA00530503")]
+	internal class CTaskScheduler
+	{
 	}
 }

@@ -18,7 +18,7 @@ namespace TelriDex.SchedulingAgent
     };
 
     [Flags]
-    enum DaysOfWeek : short
+    public enum DaysOfWeek : short
     {
         Sunday = 0x1,
         Monday = 0x2,
@@ -54,7 +54,7 @@ namespace TelriDex.SchedulingAgent
     }
 
     [Flags]
-    enum Months : short
+    public enum Months : short
     {
         January = 0x1,
         February = 0x2,
@@ -71,7 +71,7 @@ namespace TelriDex.SchedulingAgent
     }
 
     [Flags]
-    enum DaysOfMonth : int
+    public enum DaysOfMonth : int
     {
         Day1 = 0x00000001,
         Day2 = 0x00000002,
@@ -139,21 +139,21 @@ namespace TelriDex.SchedulingAgent
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     struct TaskTrigger
     {
-        public short TriggerSize;
+        public short cbTriggerSize;
         public short Reserved1;
-        public short BeginYear;
-        public short BeginMonth;
-        public short BeginDay;
-        public short EndYear;
-        public short EndMonth;
-        public short EndDay;
-        public short StartHour;
-        public short StartMinute;
+        public short wBeginYear;
+        public short wBeginMonth;
+        public short wBeginDay;
+        public short wEndYear;
+        public short wEndMonth;
+        public short wEndDay;
+        public short wStartHour;
+        public short wStartMinute;
         public int MinutesDuration;
         public int MinutesInterval;
-        public TriggerFlags Flags;
-        public TriggerType Type;
-        public TriggerTypeUnion TypeArgs;
+        public TriggerFlags rgFlags;
+        public TriggerType TriggerType;
+        public TriggerTypeUnion Type;
         public short Reserved2;
         public short RandomMinutesInterval;
     };
@@ -171,6 +171,29 @@ namespace TelriDex.SchedulingAgent
         [FieldOffset(0)]
         public MonthlyDOW MonthlyDOW;
     }
+
+    enum HRESULT : int
+    {
+        S_OK = 0,
+        SCHED_S_TASK_DISABLED = 0x00041302,
+        SCHED_S_TASK_HAS_NOT_RUN = 0x00041303,
+        SCHED_S_TASK_NO_VALID_TRIGGERS = 0x00041307,
+        SCHED_E_TASK_NOT_RUNNING = unchecked((int)0x8004130B),
+        SCHED_E_ACCOUNT_INFORMATION_NOT_SET = unchecked((int)0x8004130F),
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    struct SystemTime
+    {
+        public short wYear;
+        public short wMonth;
+        public short wDayOfWeek;
+        public short wDay;
+        public short wHour;
+        public short wMinute;
+        public short wSecond;
+        public short wMilliseconds;
+    };
 
     [ComImport, InterfaceType(ComInterfaceType.InterfaceIsIUnknown), Guid("148BD52B-A2AB-11CE-B11F-00AA00530503")]
     interface ITaskTrigger
@@ -196,6 +219,7 @@ namespace TelriDex.SchedulingAgent
         RunIfConnectedToInternet =0x400,
         RestartOnIdleResume =   0x800,
         SystemRequired =        0x1000,
+        RunOnlyIfLoggedOn =     0x2000,
         ForceStart =            0x10000,
     }
 

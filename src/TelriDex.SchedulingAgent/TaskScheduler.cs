@@ -13,7 +13,7 @@ namespace TelriDex.SchedulingAgent {
 	/// Task t = ts.Add("MyTask");
 	/// t.Application = @"c:\mytask.bat";
 	/// WeeklyTrigger wt = t.Triggers.Add(TriggerType.Weekly) as WeeklyTrigger;
-	/// wt.StartDate = DateTime.Today;
+	/// wt.BeginDate = DateTime.Today;
 	/// wt.StartTime = DateTime.Today.AddHours(15);
 	/// wt.DaysOfWeek = DaysOfWeek.Monday;
 	/// wt.WeeksInterval = 1;

@@ -7,7 +7,7 @@ namespace TelriDex.SchedulingAgent {
 	/// <example>Create a weekly trigger that runs the task on Mondays at 3:00 pm.
 	/// <code>
 	/// WeeklyTrigger wt = t.Triggers.Add(TriggerType.Weekly) as WeeklyTrigger;
-	/// wt.StartDate = DateTime.Today;
+	/// wt.BeginDate = DateTime.Today;
 	/// wt.StartTime = DateTime.Today.AddHours(15);
 	/// wt.DaysOfWeek = DaysOfWeek.Monday;
 	/// wt.WeeksInterval = 1;

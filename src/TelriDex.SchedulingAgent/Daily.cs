@@ -1,5 +1,0 @@
-namespace TelriDex.SchedulingAgent {
-	struct Daily	{
-		public short DaysInterval;
-	}
-}
