@@ -133,9 +133,9 @@ static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 /* The vtables, in the method order of the C# declarations */
 static const slot scheduler_vtbl[11], task_vtbl[44], persist_vtbl[9], trigger_vtbl[6], enumerator_vtbl[7];
 static void destroy_task(object *o);
+static object *new_object(size_t size, const slot *vtbl, void (*destroy)(object *));
 
 /* Strings and files */
-
 static size_t wlen(const wchar16 *s)
 {
 	size_t n = 0;
@@ -222,15 +222,20 @@ static char *tasks_dir(void)
 	return path;
 }
 
+static int is_job(const char *name)
+{
+	size_t len = strlen(name);
+	return len > 4 && !strcmp(name + len - 4, ".job");
+}
+
 /* The file of a task named "NAME", "NAME.job" or by the full path that GetCurFile gives */
 static char *task_path(const wchar16 *name)
 {
 	char *n = to_utf8(name), *dir, *path;
-	size_t len = strlen(n);
 	if (strchr(n, '/'))
 		return n;
 	dir = tasks_dir();
-	if (asprintf(&path, "%s/%s%s", dir, n, len > 4 && !strcmp(n + len - 4, ".job") ? "" : ".job") < 0)
+	if (asprintf(&path, "%s/%s%s", dir, n, is_job(n) ? "" : ".job") < 0)
 		abort();
 	free(dir);
 	free(n);
@@ -259,11 +264,8 @@ static void write_record(const char *path, int32_t exit_code)
 
 static task *new_task(char *path)
 {
-	task *t = calloc(1, sizeof *t);
+	task *t = (task *)new_object(sizeof *t, task_vtbl, destroy_task);
 	int i;
-	t->base.vtbl = task_vtbl;
-	t->base.refs = 1;
-	t->base.destroy = destroy_task;
 	t->persist_vtbl = persist_vtbl;
 	t->path = path;
 	for (i = 0; i < STRINGS; i++)
@@ -320,8 +322,8 @@ static HRESULT save_task(task *t)
 	pthread_mutex_unlock(&lock);
 	return ok ? S_OK : E_FAIL;
 }
-/* Schedules */
 
+/* Schedules */
 static long days_from_civil(int y, int m, int d)
 {
 	long era, yoe, doy;
@@ -480,8 +482,8 @@ static wchar16 *describe(const TASK_TRIGGER *t)
 		ADD(" (disabled)");
 	return from_utf8(s);
 }
-/* Running */
 
+/* Running */
 static struct run **find_run(const char *path)
 {
 	struct run **r;
@@ -507,8 +509,8 @@ static int still_running(const char *path, int wait)
 	free(done);
 	return 0;
 }
-/* Objects */
 
+/* Objects */
 static HRESULT NotImpl(void)
 {
 	return E_NOTIMPL;
@@ -560,8 +562,8 @@ static HRESULT hand_out(object *o, HRESULT (*qi)(object *, const GUID *, void **
 	Release(o);
 	return hr;
 }
-/* ITaskScheduler */
 
+/* ITaskScheduler */
 static HRESULT SchedulerQI(object *o, const GUID *iid, void **ppv)
 {
 	return query(o, iid, &IID_ITaskScheduler, ppv);
@@ -585,8 +587,7 @@ static HRESULT Enum(object *s, object **ppEnum)
 	DIR *d = opendir(dir);
 	struct dirent *de;
 	while (d && (de = readdir(d))) {
-		size_t n = strlen(de->d_name);
-		if (n > 4 && !strcmp(de->d_name + n - 4, ".job")) {
+		if (is_job(de->d_name)) {
 			e->names = realloc(e->names, (e->count + 1) * sizeof *e->names);
 			e->names[e->count++] = strdup(de->d_name);
 		}
@@ -644,8 +645,8 @@ HRESULT CoCreateInstance(const GUID *clsid, void *outer, uint32_t context, const
 		return REGDB_E_CLASSNOTREG;
 	return hand_out(new_object(sizeof(object), scheduler_vtbl, destroy_plain), SchedulerQI, iid, ppv);
 }
-/* IEnumWorkItems */
 
+/* IEnumWorkItems */
 static HRESULT EnumQI(object *o, const GUID *iid, void **ppv)
 {
 	return query(o, iid, &IID_IEnumWorkItems, ppv);
@@ -674,8 +675,8 @@ static const slot enumerator_vtbl[] = {
 	(slot)EnumQI, (slot)AddRef, (slot)Release,
 	(slot)Next, (slot)NotImpl /* Skip */, (slot)Reset, (slot)NotImpl /* Clone */,
 };
-/* ITaskTrigger */
 
+/* ITaskTrigger */
 static HRESULT TriggerQI(object *o, const GUID *iid, void **ppv)
 {
 	return query(o, iid, &IID_ITaskTrigger, ppv);
@@ -697,14 +698,15 @@ static HRESULT new_trigger(task *t, int index, object **pp)
 	return S_OK;
 }
 
-static TASK_TRIGGER *bound(trigger *tr)
+/* The task's trigger i, else NULL */
+static TASK_TRIGGER *trigger_at(task *t, int i)
 {
-	return tr->index < tr->task->h.trigger_count ? &tr->task->triggers[tr->index] : NULL;
+	return i >= 0 && i < t->h.trigger_count ? &t->triggers[i] : NULL;
 }
 
 static HRESULT TriggerSetTrigger(trigger *tr, const TASK_TRIGGER *src)
 {
-	TASK_TRIGGER *t = bound(tr);
+	TASK_TRIGGER *t = trigger_at(tr->task, tr->index);
 	if (!t)
 		return SCHED_E_TRIGGER_NOT_FOUND;
 	*t = *src;
@@ -713,28 +715,26 @@ static HRESULT TriggerSetTrigger(trigger *tr, const TASK_TRIGGER *src)
 
 static HRESULT TriggerGetTrigger(trigger *tr, TASK_TRIGGER *dst)
 {
-	TASK_TRIGGER *t = bound(tr);
+	TASK_TRIGGER *t = trigger_at(tr->task, tr->index);
 	if (!t)
 		return SCHED_E_TRIGGER_NOT_FOUND;
 	*dst = *t;
 	return S_OK;
 }
 
+static HRESULT GetTriggerString(task *t, int16_t i, wchar16 **s);
+
 static HRESULT TriggerGetTriggerString(trigger *tr, wchar16 **s)
 {
-	TASK_TRIGGER *t = bound(tr);
-	if (!t)
-		return SCHED_E_TRIGGER_NOT_FOUND;
-	*s = describe(t);
-	return S_OK;
+	return GetTriggerString(tr->task, tr->index, s);
 }
 
 static const slot trigger_vtbl[] = {
 	(slot)TriggerQI, (slot)AddRef, (slot)Release,
 	(slot)TriggerSetTrigger, (slot)TriggerGetTrigger, (slot)TriggerGetTriggerString,
 };
-/* ITask */
 
+/* ITask */
 static HRESULT TaskQI(object *o, const GUID *iid, void **ppv)
 {
 	if (!memcmp(iid, &IID_IPersistFile, sizeof *iid)) {
@@ -769,7 +769,7 @@ static HRESULT CreateTrigger(task *t, int16_t *index, object **pp)
 
 static HRESULT DeleteTrigger(task *t, int16_t i)
 {
-	if (i < 0 || i >= t->h.trigger_count)
+	if (!trigger_at(t, i))
 		return SCHED_E_TRIGGER_NOT_FOUND;
 	memmove(&t->triggers[i], &t->triggers[i + 1], (--t->h.trigger_count - i) * sizeof *t->triggers);
 	return S_OK;
@@ -784,18 +784,16 @@ static HRESULT GetTriggerCount(task *t, int16_t *count)
 static HRESULT GetTrigger(task *t, int16_t i, object **pp)
 {
 	*pp = NULL;
-	if (i < 0 || i >= t->h.trigger_count)
+	if (!trigger_at(t, i))
 		return SCHED_E_TRIGGER_NOT_FOUND;
 	return new_trigger(t, i, pp);
 }
 
 static HRESULT GetTriggerString(task *t, int16_t i, wchar16 **s)
 {
-	*s = NULL;
-	if (i < 0 || i >= t->h.trigger_count)
-		return SCHED_E_TRIGGER_NOT_FOUND;
-	*s = describe(&t->triggers[i]);
-	return S_OK;
+	TASK_TRIGGER *tr = trigger_at(t, i);
+	*s = tr ? describe(tr) : NULL;
+	return tr ? S_OK : SCHED_E_TRIGGER_NOT_FOUND;
 }
 
 static HRESULT GetNextRunTime(task *t, SYSTEMTIME *st)
@@ -972,8 +970,8 @@ static const slot task_vtbl[] = {
 	(slot)SetWorkingDirectory, (slot)GetWorkingDirectory, (slot)SetPriority, (slot)GetPriority,
 	(slot)NotImpl /* SetTaskFlags */, (slot)NotImpl /* GetTaskFlags */, (slot)SetMaxRunTime, (slot)GetMaxRunTime,
 };
-/* IPersistFile */
 
+/* IPersistFile */
 static HRESULT PersistQI(void *p, const GUID *iid, void **ppv)
 {
 	return TaskQI(&PERSIST_TASK(p)->base, iid, ppv);

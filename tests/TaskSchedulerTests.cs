@@ -16,6 +16,13 @@ namespace TelriDex.SchedulingAgent.Tests {
 			return name + Guid.NewGuid().ToString("N");
 		}
 
+		/// <summary>
+		/// A new task under a unique name.
+		/// </summary>
+		internal static Task NewTask(string name) {
+			return new TaskScheduler().Add(Unique(name));
+		}
+
 		static List<string> Listed(TaskScheduler ts) {
 			List<string> names = new List<string>();
 			foreach(Task t in ts)

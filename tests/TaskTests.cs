@@ -10,10 +10,6 @@ namespace TelriDex.SchedulingAgent.Tests {
 	/// What a task runs and how, its account, its next run time, and running and stopping it.
 	/// </summary>
 	public class TaskTests {
-		static Task NewTask(string name) {
-			return new TaskScheduler().Add(TaskSchedulerTests.Unique(name));
-		}
-
 		static Task Reopened(Task t) {
 			return new TaskScheduler()[t.Name];
 		}
@@ -25,7 +21,7 @@ namespace TelriDex.SchedulingAgent.Tests {
 
 		[Fact]
 		public void SettingsAreKept() {
-			Task t = NewTask("Settings");
+			Task t = TaskSchedulerTests.NewTask("Settings");
 			t.Application = "/bin/echo";
 			t.CommandLine = "hello";
 			t.WorkingDirectory = "/tmp";
@@ -54,7 +50,7 @@ namespace TelriDex.SchedulingAgent.Tests {
 			string[] flags = { "DeleteWhenDone", "Disabled", "DontStartIfOnBatteries", "Hidden", "Interactive",
 				"KillIfGoingOnBatteries", "KillOnIdleEnd", "RestartOnIdleResume", "RunIfConnectedToInternet",
 				"RunOnlyIfDocked", "RunOnlyIfLoggedOn", "StartOnlyIfIdle", "SystemRequired" };
-			Task t = NewTask("Flags");
+			Task t = TaskSchedulerTests.NewTask("Flags");
 			foreach(string flag in flags) {
 				typeof(Task).GetProperty(flag).SetValue(t, true);
 				Task o = Reopened(t);
@@ -72,7 +68,7 @@ namespace TelriDex.SchedulingAgent.Tests {
 
 		[Fact]
 		public void AccountNameIsKeptOnceSet() {
-			Task t = NewTask("Account");
+			Task t = TaskSchedulerTests.NewTask("Account");
 			Assert.Throws<COMException>(() => t.AccountName);
 			t.SetAccountInfo("alice", "secret");
 			Assert.Equal("alice", Reopened(t).AccountName);
@@ -80,7 +76,7 @@ namespace TelriDex.SchedulingAgent.Tests {
 
 		[Fact]
 		public void NextRunTimeFollowsTheTriggers() {
-			Task t = NewTask("NextRun");
+			Task t = TaskSchedulerTests.NewTask("NextRun");
 			Assert.Throws<NoValidTriggersException>(() => t.NextRunTime);
 
 			DailyTrigger ended = (DailyTrigger)t.Triggers.Add(TriggerType.Daily);
@@ -99,7 +95,7 @@ namespace TelriDex.SchedulingAgent.Tests {
 
 		[Fact]
 		public void RunRecordsTheExitCodeAndStatus() {
-			Task t = NewTask("Run");
+			Task t = TaskSchedulerTests.NewTask("Run");
 			t.Application = "sh";
 			t.CommandLine = "-c 'sleep 1; exit 3'";
 			t.Triggers.Add(TriggerType.Daily);
@@ -115,7 +111,7 @@ namespace TelriDex.SchedulingAgent.Tests {
 
 		[Fact]
 		public void TerminateStopsARunningTaskOnly() {
-			Task t = NewTask("Stop");
+			Task t = TaskSchedulerTests.NewTask("Stop");
 			t.Application = "sleep";
 			t.CommandLine = "30";
 			t.Run();
@@ -127,7 +123,7 @@ namespace TelriDex.SchedulingAgent.Tests {
 
 		[Fact]
 		public void EditTaskReturns() {
-			NewTask("Edit").EditTask();
+			TaskSchedulerTests.NewTask("Edit").EditTask();
 		}
 	}
 }

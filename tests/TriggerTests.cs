@@ -19,17 +19,13 @@ namespace TelriDex.SchedulingAgent.Tests {
 			{ TriggerType.AtLogon, typeof(LogonTrigger) },
 		};
 
-		static Task NewTask(string name) {
-			return new TaskScheduler().Add(TaskSchedulerTests.Unique(name));
-		}
-
 		static TriggerList Reopened(Task t) {
 			return new TaskScheduler()[t.Name].Triggers;
 		}
 
 		[Fact]
 		public void AddGivesTheTypedTrigger() {
-			Task t = NewTask("Types");
+			Task t = TaskSchedulerTests.NewTask("Types");
 			foreach(KeyValuePair<TriggerType, Type> c in classes) {
 				Trigger trigger = t.Triggers.Add(c.Key);
 				Assert.IsType(c.Value, trigger);
@@ -39,7 +35,7 @@ namespace TelriDex.SchedulingAgent.Tests {
 
 		[Fact]
 		public void ListCountsIndexesEnumeratesAndRemoves() {
-			Task t = NewTask("List");
+			Task t = TaskSchedulerTests.NewTask("List");
 			foreach(TriggerType type in classes.Keys)
 				t.Triggers.Add(type);
 			TriggerList triggers = Reopened(t);
@@ -64,7 +60,7 @@ namespace TelriDex.SchedulingAgent.Tests {
 
 		[Fact]
 		public void SchedulesAreKept() {
-			Task t = NewTask("Schedules");
+			Task t = TaskSchedulerTests.NewTask("Schedules");
 			DailyTrigger daily = (DailyTrigger)t.Triggers.Add(TriggerType.Daily);
 			daily.BeginDate = new DateTime(2027, 3, 1);
 			daily.EndDate = new DateTime(2027, 4, 1);
@@ -114,7 +110,7 @@ namespace TelriDex.SchedulingAgent.Tests {
 
 		[Fact]
 		public void ToStringDescribesTheTrigger() {
-			Task t = NewTask("Describe");
+			Task t = TaskSchedulerTests.NewTask("Describe");
 			WeeklyTrigger weekly = (WeeklyTrigger)t.Triggers.Add(TriggerType.Weekly);
 			weekly.BeginDate = new DateTime(2026, 12, 14);
 			weekly.StartTime = DateTime.Today.AddHours(15);
