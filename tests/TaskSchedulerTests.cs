@@ -66,6 +66,13 @@ namespace TelriDex.SchedulingAgent.Tests {
 			Assert.Null(t);
 			Assert.DoesNotContain(name, Listed(ts));
 			Assert.Throws<FileNotFoundException>(() => ts[name]);
+
+			ts.Add(name);
+			ts.Add(name + ".Daily");
+			Task opened = ts[name + ".Daily"];
+			ts.Remove(ref opened);
+			Assert.Equal(name, ts[name].Name);
+			Assert.Throws<FileNotFoundException>(() => ts[name + ".Daily"]);
 		}
 	}
 }

@@ -659,7 +659,7 @@ namespace TelriDex.SchedulingAgent {
 					HRESULT result = iTask.GetNextRunTime(out systemTime);
 					switch(result) {
 						case HRESULT.S_OK :
-							nextRunTime = new DateTime(systemTime.wYear, systemTime.wMonth, systemTime.wDay, systemTime.wHour, systemTime.wMinute, systemTime.wMilliseconds);
+							nextRunTime = new DateTime(systemTime.wYear, systemTime.wMonth, systemTime.wDay, systemTime.wHour, systemTime.wMinute, systemTime.wSecond);
 							break;
 						case HRESULT.SCHED_S_TASK_NO_VALID_TRIGGERS :
 							throw new NoValidTriggersException();

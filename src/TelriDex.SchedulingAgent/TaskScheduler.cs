@@ -78,7 +78,7 @@ namespace TelriDex.SchedulingAgent {
 				try {
 					scheduler = (ITaskScheduler)new CTaskScheduler();
 					iTask = Task.GetTask(name);
-					return new Task(name);
+					return new Task(iTask);
 				}	catch {
 					throw;
 				}	finally {
