@@ -5,7 +5,7 @@
  * Mono answers `new CTaskScheduler()` by calling CoCreateInstance in "ole32.dll",
  * which it loads as libole32.so: this file is that library (make -C stubs). It holds
  * the task scheduler, task, trigger and work item enumerator objects behind the
- * interfaces that src/SchedulingAgent/TaskScheduler.cs declares, in their order.
+ * interfaces that src/TaskSchedulerInterop.cs declares, in their order.
  * Each task is a file NAME.job, in a format of this stand-in's own, in $TASKS_DIR
  * (else ./Tasks). Run starts the task's application through /bin/sh as a child of
  * the calling process. A method that the library never calls answers E_NOTIMPL,
@@ -62,7 +62,7 @@ static const GUID IID_IUnknown = OLE_GUID(0x0), IID_IPersistFile = OLE_GUID(0x10
 	CLSID_CTaskScheduler = SCHED_GUID(0x2A), IID_ITaskScheduler = SCHED_GUID(0x27),
 	IID_ITask = SCHED_GUID(0x24), IID_ITaskTrigger = SCHED_GUID(0x2B), IID_IEnumWorkItems = SCHED_GUID(0x28);
 
-/* Win32 TASK_TRIGGER, laid out as TaskTrigger in TaskScheduler.cs */
+/* Win32 TASK_TRIGGER, laid out as TaskTrigger in TaskSchedulerInterop.cs */
 typedef struct {
 	uint16_t cbTriggerSize, Reserved1, wBeginYear, wBeginMonth, wBeginDay;
 	uint16_t wEndYear, wEndMonth, wEndDay, wStartHour, wStartMinute;
