@@ -9,8 +9,8 @@ namespace TelriDex.SchedulingAgent
 		internal MonthlyDOWTrigger(string taskName) : base(taskName)
 		{
 			this.trigger.TriggerType		= TriggerType.MonthlyDOW;
-			this.trigger.Type.MonthlyDOW.rgfDaysOfTheWeek |= (DaysOfWeek)(short)(1.0  * Math.Pow(2.0, (double)DateTime.Today.DayOfWeek));
-			this.trigger.Type.MonthlyDOW.rgfMonths |= (Months)(short)Math.Pow(2.0, (double)DateTime.Today.Month - 1);
+			this.trigger.Type.MonthlyDOW.rgfDaysOfTheWeek |= (DaysOfWeek)(short)Math.Pow(2.0, (double)DateTime.Today.DayOfWeek);
+			this.trigger.Type.MonthlyDOW.rgfMonths |= (Months)(short)Math.Pow(2.0, DateTime.Today.Month - 1);
 			this.trigger.Type.MonthlyDOW.wWhichWeek = WeeksOfMonth.First;
 		}
 

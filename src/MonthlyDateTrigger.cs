@@ -10,8 +10,8 @@ namespace TelriDex.SchedulingAgent
 		internal MonthlyDateTrigger(string taskName) : base(taskName)
 		{
 			this.trigger.TriggerType = TriggerType.MonthlyDate;
-			this.trigger.Type.MonthlyDate.rgfDays	|= (DaysOfMonth)((int)Math.Pow(2.0, (double)DateTime.Today.Day - 1));
-			this.trigger.Type.MonthlyDate.rgfMonths	|= (Months)(short)Math.Pow(2.0, (double)DateTime.Today.Month - 1);
+			this.trigger.Type.MonthlyDate.rgfDays	|= (DaysOfMonth)((int)Math.Pow(2.0, DateTime.Today.Day - 1));
+			this.trigger.Type.MonthlyDate.rgfMonths	|= (Months)(short)Math.Pow(2.0, DateTime.Today.Month - 1);
 		}
 
 		#region Properties

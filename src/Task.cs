@@ -1055,7 +1055,6 @@ namespace TelriDex.SchedulingAgent {
 		/// </summary>
 		public void Terminate() {
 			ITask iTask = null;
-			Guid SchedulerType = new Guid("148BD524-A2AB-11CE-B11F-00AA00530503");
 			
 			try {
 				iTask = GetTask(name);
@@ -1082,9 +1081,7 @@ namespace TelriDex.SchedulingAgent {
 		/// </summary>
 		/// <returns>A properly formatted application and command line.</returns>
 		public override string ToString() {
-			System.Text.StringBuilder sb = new System.Text.StringBuilder();
-			sb.AppendFormat("{0} - \"{1} {2}\"", this.Name, this.Application, this.CommandLine);
-			return sb.ToString();
+			return String.Format("{0} - \"{1} {2}\"", this.Name, this.Application, this.CommandLine);
 		}
 
 		#region Implementation
@@ -1092,10 +1089,8 @@ namespace TelriDex.SchedulingAgent {
 			ITaskScheduler scheduler = null;
 			try {
 				scheduler = TaskScheduler.GetTaskScheduler();
-				ITask iTask;
-				Guid SchedulerType = new Guid("148BD524-A2AB-11CE-B11F-00AA00530503");
-				iTask = (ITask)scheduler.Activate(name, ref SchedulerType);
-				return iTask;
+				Guid taskInterfaceId = new Guid(Constants.IID_TASK);
+				return (ITask)scheduler.Activate(name, ref taskInterfaceId);
 			}	catch {
 				throw;
 			}	finally {
@@ -1108,8 +1103,7 @@ namespace TelriDex.SchedulingAgent {
 		}
 
 		internal static void Save(ITask iTask) {
-			UCOMIPersistFile iFile = (UCOMIPersistFile)iTask;
-			iFile.Save(null, false);
+			((UCOMIPersistFile)iTask).Save(null, false);
 		}
 		#endregion
 	}

@@ -457,9 +457,7 @@ namespace TelriDex.SchedulingAgent
 		#region Static Methods
 		internal static ITaskTrigger CreateTrigger(ITask task, out short index)
 		{
-			ITaskTrigger	t = task.CreateTrigger(out index);
-
-			return t;
+			return task.CreateTrigger(out index);
 		}
 		
 		internal static ITaskTrigger GetTrigger(ITask task, short index)
