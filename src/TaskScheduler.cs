@@ -35,8 +35,8 @@ namespace TelriDex.SchedulingAgent {
 			ITaskScheduler scheduler = null;
 			ITask iTask = null;
 			try {
-				Guid taskClassId = new Guid("148BD520-A2AB-11CE-B11F-00AA00530503");
-				Guid taskInterfaceId = new Guid("148BD524-A2AB-11CE-B11F-00AA00530503");
+				Guid taskClassId = new Guid(Constants.CLSID_CTASK);
+				Guid taskInterfaceId = new Guid(Constants.IID_TASK);
 				scheduler = GetTaskScheduler();
 				iTask = (ITask)scheduler.NewWorkItem(name, ref taskClassId, ref taskInterfaceId);
 				((UCOMIPersistFile)iTask).Save(null, false);
@@ -68,22 +68,19 @@ namespace TelriDex.SchedulingAgent {
 		}
 
 		/// <summary>
-		/// Gets the <see cref="Task"/> with the specified namee.
+		/// Gets the <see cref="Task"/> with the specified name.
 		/// </summary>
 		/// <value>The <see cref="Task"/>.</value>
 		public Task this[string name] {
 			get {
-				ITaskScheduler scheduler = null;
 				ITask iTask = null;
 				try {
-					scheduler = (ITaskScheduler)new CTaskScheduler();
 					iTask = Task.GetTask(name);
 					return new Task(iTask);
 				}	catch {
 					throw;
 				}	finally {
 					Task.ReleaseTask(iTask);
-					ReleaseTaskScheduler(scheduler);
 				}
 			}
 		}
@@ -150,20 +147,20 @@ namespace TelriDex.SchedulingAgent {
 			/// </summary>
 			/// <returns></returns>
 			public bool MoveNext() {
-				IntPtr iTasks = IntPtr.Zero;
-				IntPtr sTask = IntPtr.Zero;
+				IntPtr names = IntPtr.Zero;
+				IntPtr name = IntPtr.Zero;
 				int tasksFetched;
 				bool retVal = false;
 
 				try {
 					// get next task
-					if(enumerator.Next(1, out iTasks, out tasksFetched) == 0) {
+					if(enumerator.Next(1, out names, out tasksFetched) == HRESULT.S_OK) {
 						// dereference pointer to a string memory block
-						sTask = Marshal.ReadIntPtr(iTasks);
-						// deferference pointer to string
-						string sTaskFinal = Marshal.PtrToStringUni(sTask);
+						name = Marshal.ReadIntPtr(names);
+						// dereference pointer to string
+						string taskName = Marshal.PtrToStringUni(name);
 						// create task object
-						current = new Task(sTaskFinal);
+						current = new Task(taskName);
 						// set return flag
 						retVal = true;
 					}	else {
@@ -174,8 +171,8 @@ namespace TelriDex.SchedulingAgent {
 					throw ex;
 				}	finally {
 					// free pointers
-					if(sTask != IntPtr.Zero) Marshal.FreeCoTaskMem(sTask);
-					if(iTasks != IntPtr.Zero) Marshal.FreeCoTaskMem(iTasks);
+					if(name != IntPtr.Zero) Marshal.FreeCoTaskMem(name);
+					if(names != IntPtr.Zero) Marshal.FreeCoTaskMem(names);
 				}
 				
 				return retVal;
