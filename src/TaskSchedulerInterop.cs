@@ -339,8 +339,7 @@ namespace TelriDex.SchedulingAgent
         [return: MarshalAs(UnmanagedType.IUnknown)]
         Object NewWorkItem([MarshalAs(UnmanagedType.LPWStr)] string pwszTaskName, ref Guid rclsid, ref Guid riid);
 
-        [return: MarshalAs(UnmanagedType.IUnknown)]
-        Object AddWorkItem([MarshalAs(UnmanagedType.LPWStr)] string pwszTaskName);
+        void AddWorkItem([MarshalAs(UnmanagedType.LPWStr)] string pwszTaskName, ITask pWorkItem);
 
         [PreserveSig]
         HRESULT IsOfType([MarshalAs(UnmanagedType.LPWStr)] string pwszName, ref Guid riid);
